@@ -72,7 +72,7 @@ namespace DeskTwin
                 // other outcome shows the license gate instead of starting the copy.
                 if (r != "ok" && !(r == "network" && lic.Valid))
                 {
-                    var w = new MainWindow(licenseGate: true);
+                    var w = new MainWindow(openLicense: true);
                     w.Closed += (_, _) => Shutdown();
                     w.Show();
                     return;
