@@ -113,6 +113,7 @@ public partial class MainWindow : Window
         foreach (var t in _mgr.Store.Twins.OrderBy(x => x.Number))
             TwinList.Children.Add(Row(t));
         // The empty message shows only when there are no twins.
+        EmptyText.Text = L.T("twins.empty");
         EmptyText.Visibility = _mgr.Store.Twins.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // Status is applied from the existing snapshot so rebuilt rows show state at once.
         // Otherwise they would wait for the next scan.
