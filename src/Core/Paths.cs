@@ -50,7 +50,7 @@ namespace DeskTwin.Core
             string c = Normalize(child), p = Normalize(parent);
             // Adding the separator stops "C:\a\bc" from counting as inside "C:\a\b". Empty paths
             // are never inside anything.
-            return c.Length > 0 && p.Length > 0 && (c == p || c.StartsWith(p + "\\"));
+            return c.Length > 0 && p.Length > 0 && (c == p || c.StartsWith(p + Path.DirectorySeparatorChar));
         }
         public static string SafeFileName(string s)
         {
