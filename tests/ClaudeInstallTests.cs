@@ -38,15 +38,19 @@ namespace DeskTwin.Tests
             var mgr = new TwinManager();
             var isolated = new Twin { Id = "twin1", DataDir = Path.Combine(Root, "my twin") };
             var shared = new Twin { Id = "twin2", DataDir = Path.Combine(Root, "shared twin"), ModeValue = TwinMode.Shared };
+            // An imported folder given with a trailing backslash (on Linux, the backslash is part of the name).
+            var imported = new Twin { Id = "twin3", DataDir = Path.Combine(Root, "imported") + "\\", Imported = true, ModeValue = TwinMode.Shared };
 
             mgr.Launch(isolated);
             mgr.Launch(shared);
+            mgr.Launch(imported);
 
             var started = WaitRead(Path.Combine(isolated.DataDir, "launch.txt"));
             Assert.Equal("args=--user-data-dir=" + isolated.DataDir + "\nCLAUDE_CONFIG_DIR=" + Path.Combine(isolated.DataDir, ".claude") + "\n", started);
             Assert.True(Directory.Exists(isolated.ConfigDir));
             started = WaitRead(Path.Combine(shared.DataDir, "launch.txt"));
             Assert.Equal("args=--user-data-dir=" + shared.DataDir + "\n", started);
+            Assert.Equal("args=--user-data-dir=" + imported.DataDir + "\n", WaitRead(Path.Combine(imported.DataDir, "launch.txt")));
         }
 
         [Fact]

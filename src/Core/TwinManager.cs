@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.VisualBasic.FileIO;
 
 namespace DeskTwin.Core
@@ -288,10 +289,11 @@ namespace DeskTwin.Core
 
             Directory.CreateDirectory(t.DataDir);
 
-            // The data folder is wrapped in quotes so paths with spaces arrive as one argument.
+            // The data folder is wrapped in quotes so paths with spaces arrive as one argument; its
+            // trailing backslashes are doubled so that they don't escape the closing quote.
             var psi = new ProcessStartInfo(
                 Install.LauncherPath,
-                "--user-data-dir=\"" + t.DataDir + "\"")
+                "--user-data-dir=\"" + Regex.Replace(t.DataDir, @"(\\+)$", "$1$1") + "\"")
             {
                 UseShellExecute  = false,
                 WorkingDirectory = Path.GetDirectoryName(Install.LauncherPath),
