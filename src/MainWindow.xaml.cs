@@ -406,10 +406,12 @@ public partial class MainWindow : Window
         // failure lines. For example, 5 twins with 2 "fail:" entries reports 3.
         int before = _mgr.Store.Twins.Count;
         System.Collections.Generic.List<string> log;
-        // The window is re-enabled even if undo throws, because of the finally block.
+        // A failed undo is shown as a warning; the window is re-enabled and the list rebuilt either way.
         try { log = await Task.Run(() => _mgr.UndoAll()); }
+        catch (Exception ex) { log = null; Warn(ex.Message); }
         finally { IsEnabled = true; }
         BuildList();
+        if (log == null) return;
 
         // Only log entries starting with "fail:" are shown to the user; all others are dropped.
         var problems = log.Where(l => l.StartsWith("fail:")).ToList();
