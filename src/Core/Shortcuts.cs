@@ -19,9 +19,10 @@ namespace DeskTwin.Core
                                   string description, string workDir)
         {
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic link = null;
             try
             {
-                dynamic link = shell.CreateShortcut(lnkPath);
+                link = shell.CreateShortcut(lnkPath);
                 link.TargetPath = target;
                 link.Arguments = args;
                 link.WorkingDirectory = workDir;
@@ -29,14 +30,12 @@ namespace DeskTwin.Core
                 if (!string.IsNullOrEmpty(iconPath))
                     link.IconLocation = iconPath + ",0";
                 link.Save();
-                // The link is released only after a successful Save; if an earlier step throws,
-                // this line is skipped.
-                Marshal.FinalReleaseComObject(link);
             }
             finally
             {
-                // Releasing the shell in finally frees the COM object even when CreateShortcut, a
-                // property set or Save throws.
+                // Releasing the link and the shell in finally frees the COM objects even when
+                // CreateShortcut, a property set or Save throws.
+                if (link != null) Marshal.FinalReleaseComObject(link);
                 Marshal.FinalReleaseComObject(shell);
             }
         }
@@ -46,9 +45,10 @@ namespace DeskTwin.Core
             // A missing file returns false before any COM object is created.
             if (!File.Exists(lnkPath)) return false;
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic link = null;
             try
             {
-                dynamic link = shell.CreateShortcut(lnkPath);
+                link = shell.CreateShortcut(lnkPath);
                 string target = (string)link.TargetPath;
                 string args = (string)link.Arguments;
                 // A shortcut counts as ours only when its target ends with DeskTwin.exe, ignoring
@@ -59,6 +59,7 @@ namespace DeskTwin.Core
             catch { return false; }
             finally
             {
+                if (link != null) Marshal.FinalReleaseComObject(link);
                 Marshal.FinalReleaseComObject(shell);
             }
         }
