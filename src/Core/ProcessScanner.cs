@@ -34,7 +34,9 @@ namespace DeskTwin.Core
             try
             {
                 using (var s = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process WHERE Name = 'claude.exe'"))
-                foreach (ManagementObject o in s.Get())
+                using (var results = s.Get())
+                foreach (ManagementObject o in results)
+                using (o)
                 {
                     var p = new ClaudeProc {
                         Pid = Convert.ToInt32(o["ProcessId"]),
