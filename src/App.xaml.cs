@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -8,7 +7,6 @@ using DeskTwin.Core;
 
 using Process = System.Diagnostics.Process;
 using WF = System.Windows.Forms;
-using WPF = System.Windows;
 
 namespace DeskTwin
 {

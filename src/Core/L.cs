@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Windows;
-using System.Windows.Data;
 
 namespace DeskTwin.Core
 {
