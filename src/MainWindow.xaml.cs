@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -16,7 +17,7 @@ public partial class MainWindow : Window
     private readonly TwinManager _mgr = new TwinManager();
     private readonly DispatcherTimer _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
     private bool _scanning;
-    private System.Collections.Generic.List<ClaudeProc> _scan = new System.Collections.Generic.List<ClaudeProc>();
+    private List<ClaudeProc> _scan = new List<ClaudeProc>();
 
     public MainWindow(bool openLicense = false)
     {
@@ -270,9 +271,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private static System.Collections.Generic.IEnumerable<FrameworkElement> FindTagged(DependencyObject root)
+    private static IEnumerable<FrameworkElement> FindTagged(DependencyObject root)
     {
-        for (int i = 0; i < VisualTreeHelperCount(root); i++)
+        for (int i = 0; i < LogicalChildCount(root); i++)
         {
             var child = LogicalChild(root, i);
             // Only elements tagged "dot", "status" or "stop" are returned. The stop button is the
@@ -285,16 +286,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private static int VisualTreeHelperCount(DependencyObject d)
+    private static int LogicalChildCount(DependencyObject d)
     {
-        var list = System.Linq.Enumerable.OfType<DependencyObject>(LogicalTreeHelper.GetChildren(d));
-        return list.Count();
+        return LogicalTreeHelper.GetChildren(d).OfType<DependencyObject>().Count();
     }
 
     private static DependencyObject LogicalChild(DependencyObject d, int i)
     {
-        var list = System.Linq.Enumerable.OfType<DependencyObject>(LogicalTreeHelper.GetChildren(d));
-        return list.ElementAt(i);
+        return LogicalTreeHelper.GetChildren(d).OfType<DependencyObject>().ElementAt(i);
     }
 
     // ---------- Twin actions ----------
@@ -405,7 +404,7 @@ public partial class MainWindow : Window
         // Captured before undo for the summary. The reported count is this number minus the
         // failure lines. For example, 5 twins with 2 "fail:" entries reports 3.
         int before = _mgr.Store.Twins.Count;
-        System.Collections.Generic.List<string> log;
+        List<string> log;
         // A failed undo is shown as a warning; the window is re-enabled and the list rebuilt either way.
         try { log = await Task.Run(() => _mgr.UndoAll()); }
         catch (Exception ex) { log = null; Warn(ex.Message); }
