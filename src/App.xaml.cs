@@ -17,8 +17,8 @@ namespace DeskTwin
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            var local = AppSettings.Load();
-            L.I.Set(local.Lang ?? L.Default());
+            var settings = AppSettings.Load();
+            L.I.Set(settings.Lang ?? L.Default());
 
             // Headless launch from a shortcut
             var args = e.Args;
@@ -108,10 +108,10 @@ namespace DeskTwin
         public static string? Pick(Window owner, string description)
         {
             var dlg = new WF.FolderBrowserDialog { Description = description, ShowNewFolderButton = false };
-            var iw = new WindowInteropHelper(owner).Handle;
+            var ownerHandle = new WindowInteropHelper(owner).Handle;
             using var _ = dlg;
             // The WPF window handle is wrapped so the Windows Forms dialog is modal to it.
-            return dlg.ShowDialog(new Owner { Handle = iw }) == WF.DialogResult.OK ? dlg.SelectedPath : null;
+            return dlg.ShowDialog(new Owner { Handle = ownerHandle }) == WF.DialogResult.OK ? dlg.SelectedPath : null;
         }
         class Owner : WF.IWin32Window { public IntPtr Handle { get; set; } }
     }
